@@ -61,7 +61,7 @@ namespace teldeVo
         // 用紙サイズの設定
         private void PaperSize_Set(System.Printing.PrintTicket ticket)
         {
-            string[] sA = (owner.CV1.Tag.ToString() + "   ").Split(' ');
+            string[] sA = (owner.CV1.Tag.ToString().Replace("横", " 横長") + "   ").Split(' ');
             System.Printing.PageMediaSizeName pp = System.Printing.PageMediaSizeName.ISOA4;
 
             switch (sA[0])
@@ -72,9 +72,10 @@ namespace teldeVo
                 case "A6": pp = System.Printing.PageMediaSizeName.ISOA6; break;
                 case "B4": pp = System.Printing.PageMediaSizeName.JISB4; break;
                 case "B5": pp = System.Printing.PageMediaSizeName.JISB5; break;
+                case "B6": pp = System.Printing.PageMediaSizeName.JISB6; break;
                 case "はがき": pp = System.Printing.PageMediaSizeName.JapanHagakiPostcard; break;
-                case "L2判": pp = System.Printing.PageMediaSizeName.JapanLPhoto; break;
-                case "L判": pp = System.Printing.PageMediaSizeName.Japan2LPhoto; break;
+                case "L判": pp = System.Printing.PageMediaSizeName.JapanLPhoto; break;
+                case "2L判": pp = System.Printing.PageMediaSizeName.Japan2LPhoto; break;
                 case "名刺": pp = System.Printing.PageMediaSizeName.BusinessCard; break;
             }
 
