@@ -1243,17 +1243,25 @@ private void menu_Save_Click(object sender, RoutedEventArgs e) {
     sfd.InitialDirectory = System.Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
     sfd.Filter = this.Title + "ファイル(*.nspop)|*.nspop";
     if (sfd.ShowDialog() == true) {
-        if(File.Exists(sfd.FileName))
-        {
-            File.Delete(sfd.FileName);
+        try {
+            if(!indexFile_Create()) {
+                throw new IOException();
+            }
+            if(File.Exists(sfd.FileName))
+            {
+                File.Delete(sfd.FileName);
+            }
+            tmp_Compression(sfd.FileName);
+        } catch {
+            MessageBox.Show("保存できませんでした。", this.Title, MessageBoxButton.OK, MessageBoxImage.Error);
         }
-        indexFile_Create();
-        tmp_Compression(sfd.FileName);
     }
 }
 
 private void tmp_Compression(string filePath) {
-    indexFile_Create();
+    if(!indexFile_Create()) {
+        throw new IOException();
+    }
     ZipFile.CreateFromDirectory(tmpFolder, filePath, CompressionLevel.Optimal, false);
 }
 
@@ -1269,7 +1277,7 @@ private void tmpFolder_Clear() {
 }
 
 #region __ read/write __
-private void indexFile_Create() {
+private bool indexFile_Create() {
     List<string> fontLst = new List<string>();
     if(!Directory.Exists(tmpFolder)) {
         Directory.CreateDirectory(tmpFolder);
@@ -1435,7 +1443,10 @@ private void indexFile_Create() {
                 }
             }
         }
-    } catch {}
+    } catch {
+        return false;
+    }
+    return true;
 }
 
 private bool indexFile_Load() {
