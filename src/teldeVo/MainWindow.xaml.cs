@@ -1267,7 +1267,11 @@ private void tmp_Compression(string filePath) {
 
 private void tmp_Extract(string filePath) {
     tmpFolder_Clear();
-    ZipFile.ExtractToDirectory(filePath, tmpFolder);
+    try {
+        ZipFile.ExtractToDirectory(filePath, tmpFolder);
+    } catch {
+        MessageBox.Show("ファイルを開けませんでした。", this.Title, MessageBoxButton.OK, MessageBoxImage.Error);
+    }
 }
 
 private void tmpFolder_Clear() {
