@@ -523,7 +523,13 @@ private void open_imgFile(string imgfilePath) {
     bitmap.BeginInit();
     bitmap.CacheOption = BitmapCacheOption.OnLoad;
     bitmap.StreamSource = fs;
-    bitmap.EndInit();
+    try {
+        bitmap.EndInit();
+    } catch {
+        fs.Close();
+        MessageBox.Show("画像を読み込めませんでした。", this.Title, MessageBoxButton.OK, MessageBoxImage.Error);
+        return;
+    }
     fs.Close();
     double w = CV1.ActualWidth * 0.5;
     double h = w * bitmap.PixelHeight / bitmap.PixelWidth;
