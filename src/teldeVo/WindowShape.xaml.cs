@@ -156,7 +156,7 @@ namespace teldeVo
             if ((int)rX > largeN) largeN = (int)rX;
             if ((int)rY > largeN) largeN = (int)rY;
 
-            for (i = 0; i < largeN; i++) cbR.Items.Add(i.ToString());
+            for (i = 0; i <= largeN; i++) cbR.Items.Add(i.ToString());
 
             cbR.SelectedItem = rX.ToString();
 
