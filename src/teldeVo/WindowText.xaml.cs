@@ -62,7 +62,7 @@ namespace teldeVo
 		void SetGo(){
 			if(this.Flag == 0){return;}
 			this.trgTB.Text = this.tx0.Text;
-			this.trgTB.FontFamily = new FontFamily(this.cb0.SelectedItem.ToString());
+			if(this.cb0.SelectedItem != null){this.trgTB.FontFamily = new FontFamily(this.cb0.SelectedItem.ToString());}
 			this.trgTB.Foreground = this.buC.Background;
 			if(this.cbB.IsChecked == false){
 				this.trgTB.FontWeight = FontWeights.Normal;
