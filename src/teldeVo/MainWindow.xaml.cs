@@ -1288,7 +1288,7 @@ private void tmpFolder_Clear() {
 
 #region __ read/write __
 private bool indexFile_Create() {
-    List<string> fontLst = new List<string>();
+    List<string> imgLst = new List<string>();
     if(!Directory.Exists(tmpFolder)) {
         Directory.CreateDirectory(tmpFolder);
     }
@@ -1333,7 +1333,7 @@ private bool indexFile_Create() {
                     break;
                 case "System.Windows.Controls.Image":
                     Image img = (Image)gd.Children[0];
-                    fontLst.Add(img.Tag.ToString());
+                    imgLst.Add(img.Tag.ToString());
                     sw.WriteLine("System.Windows.Controls.Image");
                     sw.WriteLine(gd.Width.ToString());
                     sw.WriteLine(gd.Height.ToString());
@@ -1441,9 +1441,9 @@ private bool indexFile_Create() {
         for(int i = 0; i < files.Count(); i++) {
             if(files[i].Name != System.IO.Path.GetFileName(indexFile)) {
                 int rv = 0;
-                if(fontLst.Count > 0) {
-                    for(int j = 0; j < fontLst.Count(); j++) {
-                        if(fontLst[j] == files[i].Name) {
+                if(imgLst.Count > 0) {
+                    for(int j = 0; j < imgLst.Count(); j++) {
+                        if(imgLst[j] == files[i].Name) {
                             rv++;
                         }
                     }
