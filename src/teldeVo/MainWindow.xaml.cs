@@ -63,7 +63,6 @@ public MainWindow() {
     CV1.ClipToBounds = true;
     CV_CurBase.ClipToBounds = true;
     FileVersionInfo ve = FileVersionInfo.GetVersionInfo(typeof(App).Assembly.Location);
-    string ver = ve.FileVersion;
     lbVer.Content = "Ver. " + ve.FileMajorPart.ToString() + "." + ve.FileMinorPart.ToString("00") + "     ";
     dataFolder = System.Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\" + Directory.GetParent(System.Reflection.Assembly.GetExecutingAssembly().Location).Name;
     tmpFolder = dataFolder + "\\tmp" + String.Format("{0:yyyy_MM_dd___HH_mm_ss_ff}", DateTime.Now);
@@ -394,8 +393,6 @@ public void txtW_FontSize_Set(TextBlock tb) {
     double iH = tb.ActualHeight;
     double tgtWW = trgW.Width;
     double tgtHH = trgW.Height;
-    iW = tb.ActualWidth;
-    iH = tb.ActualHeight;
     if(iW == 0 || iH == 0) {
         return;
     }
@@ -995,7 +992,6 @@ public void trgW_Size_Change() {
         break;
     case "System.Windows.Shapes.Polygon":
         Polygon cr = (Polygon)trgW.Children[0];
-        double cr_st = cr.StrokeThickness;
         string cr_stCol = cr.Stroke.ToString();
         string cr_fillCol = cr.Fill.ToString();
         string[] ar = cr.Tag.ToString().Split(',');
@@ -1127,7 +1123,7 @@ private void trgW_Rotate(Grid gd, double a,int F) {
     if(rts.Children[0].GetType().ToString() == "System.Windows.Media.RotateTransform") {
         rt = (RotateTransform)rts.Children[0];
         if(F == 0) {
-            a = rt.Angle = rt.Angle + a;
+            a = rt.Angle + a;
         }
         rt.Angle = a;
     }
@@ -1392,7 +1388,6 @@ private bool indexFile_Create() {
                 case "System.Windows.Shapes.Polygon":
                     Polygon cr = (Polygon)gd.Children[0];
                     string tag = cr.Tag.ToString();
-                    string[] ary = tag.Split(',');
                     sw.WriteLine("System.Windows.Shapes.Polygon");
                     sw.WriteLine(gd.Width.ToString());
                     sw.WriteLine(gd.Height.ToString());
@@ -1416,7 +1411,6 @@ private bool indexFile_Create() {
                     if(tag2.Length < 7) {
                         tag2 = "0,0,0,0";
                     }
-                    string[] ary2 = tag2.Split(',');
                     sw.WriteLine("System.Windows.Shapes.Line");
                     sw.WriteLine(gd.Width.ToString());
                     sw.WriteLine(gd.Height.ToString());
@@ -1651,7 +1645,6 @@ private List<string> GetFontFamilies() {
             tp.TryGetGlyphTypeface(out gtp);
             if(gtp != null) {
                 string strF = gtp.Win32FamilyNames[Japanese] ?? gtp.Win32FamilyNames[English];
-                string Style= gtp.FontUri.ToString();
                 if(!fmi.Contains(strF)) {
                     fmi.Add(strF);
                 }
