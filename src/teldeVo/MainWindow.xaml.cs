@@ -151,7 +151,7 @@ private void button_Enter_Sub(object sender) {
         for(int x = 0; x <  bmp.Width; x++) {
             for(int y = 0; y <  bmp.Height; y++) {
                 System.Drawing.Color col = bmp.GetPixel(x,y);
-                bmp.SetPixel(x,y,System.Drawing.Color.FromArgb((int)col.R,(int)col.G, (int)(col.B / 128 * 128)));
+                bmp.SetPixel(x,y,System.Drawing.Color.FromArgb(col.R, col.G, col.B / 128 * 128));
             }
         }
         IntPtr huBMP = bmp.GetHbitmap();
@@ -1156,7 +1156,7 @@ private void trgW_Copy() {
     switch(Elm.GetType().ToString()) {
     case "System.Windows.Controls.TextBlock":
         TextBlock tb = (TextBlock)Elm;
-        trgW = New_txtW(CV1, trgW.Width, trgW.Height, Canvas.GetLeft(trgW), Canvas.GetTop(trgW), tb.Text, tb.FontFamily.Source.ToString(), tb.FontSize, tb.Visibility.ToString(), (tb.Tag == null) ? "" : tb.Tag.ToString(), tb.Foreground.ToString(), (tb.FontWeight == FontWeights.Normal) ? false : true, (tb.FontStyle == FontStyles.Normal) ? false : true, A);
+        trgW = New_txtW(CV1, trgW.Width, trgW.Height, Canvas.GetLeft(trgW), Canvas.GetTop(trgW), tb.Text, tb.FontFamily.Source, tb.FontSize, tb.Visibility.ToString(), (tb.Tag == null) ? "" : tb.Tag.ToString(), tb.Foreground.ToString(), (tb.FontWeight == FontWeights.Normal) ? false : true, (tb.FontStyle == FontStyles.Normal) ? false : true, A);
         txtW_TATEGAKI_Clear(trgW, tb);
         if(tb.Visibility == Visibility.Hidden) {
             txtW_TATEGAKI_Add(trgW, tb);
@@ -1207,7 +1207,7 @@ private void trgW_Copy() {
 
 private void trgW_Delete() {
     Grid gd = trgW;
-    if((Canvas)trgW.Parent == CV1) {
+    if(trgW.Parent == CV1) {
         gd.MouseLeftButtonDown -= new MouseButtonEventHandler(gd_MouseLeftButtonDown);
         gd.MouseLeftButtonUp -= new MouseButtonEventHandler(gd_MouseLeftButtonUp);
         gd.MouseRightButtonUp -= new MouseButtonEventHandler(gd_MouseRightButtonUp);
@@ -1316,7 +1316,7 @@ private bool indexFile_Create() {
                     sw.WriteLine(Canvas.GetLeft(gd).ToString());
                     sw.WriteLine(Canvas.GetTop(gd).ToString());
                     sw.WriteLine(tb.Text.Replace("\r\n","\n").Replace("\r","\n").Replace("\n","< B R >"));
-                    sw.WriteLine(tb.FontFamily.Source.ToString());
+                    sw.WriteLine(tb.FontFamily.Source);
                     sw.WriteLine(tb.FontSize.ToString());
                     sw.WriteLine(tb.Foreground.ToString());
                     sw.WriteLine((tb.FontWeight == FontWeights.Normal) ? false.ToString() : true.ToString());
