@@ -341,7 +341,7 @@ private void menu_Text_Click(object sender, RoutedEventArgs e) {
     trgW = New_txtW(CV1, wid, hei, iX, iY, text, fntFam, fntSize, visibility, tag, fntCol, fntBold, fntItal, 0);
     timer1_Start();
     trgW_Select(trgW);
-    gd_MouseRightButtunUp_Sub();
+    gd_MouseRightButtonUp_Sub();
 }
 
 private Grid New_txtW(Canvas par, double wid, double hei, double iX, double iY, string Text, string fntFam, double fntSize, string visibility, string tag, string fntCol, bool fntBold, bool fntItal, double rota) {
@@ -1023,14 +1023,14 @@ public void trgW_Size_Change() {
 private void gd_MouseRightButtonUp(object sender, MouseButtonEventArgs e) {
     trgW = (Grid)sender;
     trgW_Select(trgW);
-    gd_MouseRightButtunUp_Sub();
+    gd_MouseRightButtonUp_Sub();
 }
 
 private void GD_Cur_MouseRightButtonUp(object sender, MouseButtonEventArgs e) {
-    gd_MouseRightButtunUp_Sub();
+    gd_MouseRightButtonUp_Sub();
 }
 
-private void gd_MouseRightButtunUp_Sub() {
+private void gd_MouseRightButtonUp_Sub() {
     subW = null;
     switch(trgW.Children[0].GetType().ToString()) {
     case "System.Windows.Controls.TextBlock":
