@@ -1261,9 +1261,6 @@ private void menu_Save_Click(object sender, RoutedEventArgs e) {
 }
 
 private void tmp_Compression(string filePath) {
-    if(!indexFile_Create()) {
-        throw new IOException();
-    }
     ZipFile.CreateFromDirectory(tmpFolder, filePath, CompressionLevel.Optimal, false);
 }
 
