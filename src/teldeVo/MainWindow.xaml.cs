@@ -159,6 +159,7 @@ private void button_Enter_Sub(object sender) {
         i.ImageSource = Imaging.CreateBitmapSourceFromHBitmap(huBMP, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
         b.Background = i;
         DeleteObject(huBMP);
+        bmp.Dispose();
     }
 }
 
@@ -174,6 +175,7 @@ private void button_Leave_Sub(object sender) {
         i.ImageSource = Imaging.CreateBitmapSourceFromHBitmap(huBMP, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
         b.Background = i;
         DeleteObject(huBMP);
+        bmp.Dispose();
     }
 }
 
