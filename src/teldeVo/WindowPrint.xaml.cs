@@ -25,7 +25,10 @@ namespace teldeVo
             cb_Size.Visibility = Visibility.Collapsed;
 
             System.Printing.LocalPrintServer print = new System.Printing.LocalPrintServer();
-            string defPrName = print.DefaultPrintQueue.Name;
+            System.Printing.PrintQueue defQueue = print.DefaultPrintQueue;
+            string defPrName = defQueue.Name;
+            defQueue.Dispose();
+            print.Dispose();
 
             foreach (string s in System.Drawing.Printing.PrinterSettings.InstalledPrinters)
             {
@@ -53,6 +56,8 @@ namespace teldeVo
             ticket.CopyCount = int.Parse(cb_Copy.SelectedItem.ToString());
 
             printDialog.PrintVisual(owner.CV1, this.Title);
+            printDialog.PrintQueue.Dispose();
+            locServer.Dispose();
 
             this.Close();
 
