@@ -1535,7 +1535,13 @@ private bool indexFile_Load() {
                 }
             }
         }
-    } catch {}
+    } catch {
+        if(File.Exists(indexFile)) {
+            MessageBox.Show("ファイルを読み込めませんでした。", this.Title, MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+        trgW = null;
+        return false;
+    }
     trgW = null;
     return true;
 }
