@@ -1492,8 +1492,11 @@ private bool indexFile_Load() {
                         bitmap.BeginInit();
                         bitmap.CacheOption = BitmapCacheOption.OnLoad;
                         bitmap.StreamSource = fs;
-                        bitmap.EndInit();
-                        fs.Close();
+                        try {
+                            bitmap.EndInit();
+                        } finally {
+                            fs.Close();
+                        }
                         trgW = New_imgW(CV1, Double.Parse(ss[1]), Double.Parse(ss[2]), Double.Parse(ss[3]), Double.Parse(ss[4]), bitmap, ss[5], Double.Parse(ss[14]));
                         break;
                     case "System.Windows.Shapes.Rectangle":
